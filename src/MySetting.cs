@@ -132,7 +132,9 @@ namespace OCR_APP
         public string saveImage(string inFile, ref Rectangle r, int num)
         {
             string outFile = "";
-            string imgFolder = Path.GetDirectoryName(inFile) + this.imgFolder;
+            // GetFullPath lets Mono map the backslashes of imgFolder, so the file is written at the
+            // path returned; Windows leaves such a path as it is.
+            string imgFolder = Path.GetFullPath(Path.GetDirectoryName(inFile) + this.imgFolder);
             string fileName = Path.GetFileName(inFile);
             Bitmap b = new Bitmap(inFile);
 
