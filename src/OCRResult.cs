@@ -1457,13 +1457,16 @@ namespace OCR_APP
 				}
 			}
 			// With no text left the whole page becomes one image, trimmed of its empty margins and
-			// then widened to cover every picture area found.
+			// then widened to cover every picture area found, if any.
 			if (textLine == 0)
 			{
 				lines.Clear();
 				System.Drawing.Rectangle oneRect = new System.Drawing.Rectangle(0, 0, pictSizeX, pictSizeY);
 				subShrinkPict(ref oneRect, 5);
-				oneRect = System.Drawing.Rectangle.Union(oneRect, noTextRect);
+				if (noTextRect.Width != 0)
+				{
+					oneRect = System.Drawing.Rectangle.Union(oneRect, noTextRect);
+				}
 				string saveImgPath = config.saveImage(inFile, ref oneRect, imageNum++);
 				Line addpict = new Line();
 				addpict.isPicture = true;
