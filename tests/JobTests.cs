@@ -34,7 +34,8 @@ namespace OCR_APP.Tests
 
         /// <summary>
         /// Two narrow vertical pages: a chapter whose last line runs on to the next page, and that
-        /// page's end with a picture taller than imageMaxH.
+        /// page's end with a picture taller than imageMaxH. An analysed page gives the same text
+        /// again, so a page can stand twice in a run.
         /// </summary>
         OCRResult[] ChapterPages()
         {
@@ -140,7 +141,7 @@ namespace OCR_APP.Tests
             bool isInLine = false, isAfterNewPage = false;
             string text = "";
             OCRResult[] pages = ChapterPages();
-            foreach (OCRResult page in new[] { pages[0], pages[1], ChapterPages()[0] })
+            foreach (OCRResult page in new[] { pages[0], pages[1], pages[0] })
             {
                 text += page.getAozoraText(ref isInLine, ref isAfterNewPage);
             }
