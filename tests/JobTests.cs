@@ -22,12 +22,13 @@ namespace OCR_APP.Tests
         /// </summary>
         OCRResult StoryPage(string extra = "")
         {
-            OCRResult page = Page("page.png", 1000, 1400, true, new Rectangle(100, 300, 300, 400));
+            Rectangle picture = new Rectangle(100, 300, 300, 400);
+            OCRResult page = Page("page.png", 1000, 1400, true, picture);
             Add(page, "第一章　朝の光", 840, 100, 50);
             Add(page, Story1, 740, 140);
             Add(page, Story2, 690, 100);
             Add(page, "歌を口ずさんだ。" + extra, 640, 100);
-            page.addPict(new Rectangle(100, 300, 300, 400));
+            page.addPict(picture);
             Add(page, "12", 480, 1330, 20, false);
             return page;
         }
@@ -43,9 +44,10 @@ namespace OCR_APP.Tests
             Add(first, "第二章", 300, 100, 50);
             Add(first, Story1, 190, 140);
             Add(first, Story2, 80, 100);
-            OCRResult second = Page("p2.png", 400, 1400, true, new Rectangle(40, 100, 240, 1200));
+            Rectangle picture = new Rectangle(40, 100, 240, 1200);
+            OCRResult second = Page("p2.png", 400, 1400, true, picture);
             Add(second, "歌った。", 320, 100);
-            second.addPict(new Rectangle(40, 100, 240, 1200));
+            second.addPict(picture);
             return new[] { first, second };
         }
 

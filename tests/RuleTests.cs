@@ -35,13 +35,14 @@ namespace OCR_APP.Tests
         {
             // Kept, 「1」 read again inside the page number would outlive it, and 「説明」 inside
             // the picture would be merged into 「図の中」 above it in the same column.
-            OCRResult page = Page("page.png", 1000, 1400, true, new Rectangle(100, 600, 400, 400));
+            Rectangle picture = new Rectangle(100, 600, 400, 400);
+            OCRResult page = Page("page.png", 1000, 1400, true, picture);
             Add(page, Body, 600, 100);
             Add(page, Body, 600, 100);
             Add(page, "12", 480, 1330, 20, false);
             Add(page, "1", 480, 1330, 20);
             Add(page, "図の中", 200, 300);
-            page.addPict(new Rectangle(100, 600, 400, 400));
+            page.addPict(picture);
             Add(page, "説明", 200, 700);
             Assert.Equal(Lines(
                 "▼" + Body,
@@ -104,12 +105,13 @@ namespace OCR_APP.Tests
         [Fact]
         public void BlocksAreReadRightToLeftOrTopToBottom()
         {
-            OCRResult vertical = Page("v.png", 1000, 1400, true, new Rectangle(600, 100, 300, 400));
+            Rectangle right = new Rectangle(600, 100, 300, 400), top = new Rectangle(100, 100, 400, 300);
+            OCRResult vertical = Page("v.png", 1000, 1400, true, right);
             Add(vertical, Body, 500, 100);
-            vertical.addPict(new Rectangle(600, 100, 300, 400));
-            OCRResult horizontal = Page("h.png", 1400, 1000, false, new Rectangle(100, 100, 400, 300));
+            vertical.addPict(right);
+            OCRResult horizontal = Page("h.png", 1400, 1000, false, top);
             Add(horizontal, Body, 100, 500, 40, false);
-            horizontal.addPict(new Rectangle(100, 100, 400, 300));
+            horizontal.addPict(top);
             foreach (OCRResult page in new[] { vertical, horizontal })
             {
                 page.getAllText();
