@@ -165,7 +165,9 @@ namespace OCR_APP
                 h = imageMaxH;
             }
             // Clone crops to r, then the Bitmap constructor scales the crop to w by h.
-            Bitmap img = new Bitmap(b.Clone(r, b.PixelFormat), w, h);
+            Bitmap crop = b.Clone(r, b.PixelFormat);
+            Bitmap img = new Bitmap(crop, w, h);
+            crop.Dispose();
             //save
             if (imageFormat == 0)
             {
