@@ -66,8 +66,6 @@ namespace OCR_APP.Tests
                 setting.imageMaxW = 640;
                 setting.SaveSetting();
                 Assert.Equal("MySetting", XDocument.Load(file).Root.Name.LocalName);
-                setting.jsonFile = jsonFile;
-                setting.imageMaxW = imageMaxW;
                 Environment.SetEnvironmentVariable("GOOGLE_APPLICATION_CREDENTIALS", null);
 
                 MySetting loaded = MySetting.LoadSetting();
@@ -87,19 +85,20 @@ namespace OCR_APP.Tests
         public void SaveImageCropsAndScalesIntoTheImageFolder()
         {
             MySetting setting = MySetting.GetInstance();
-            Page("page.png", 1000, 1400, true, new Rectangle(100, 900, 300, 300));
+            Rectangle r = new Rectangle(100, 900, 300, 300);
+            Page("page.png", 1000, 1400, true, r);
             string page = Path.Combine(folder, "page.png");
             string img = Path.Combine(folder, "IMG");
+            string jpg = Path.Combine(img, "page.png_0.jpg");
             try
             {
                 setting.changeUIState(true);
-                Rectangle r = new Rectangle(100, 900, 300, 300);
-                Assert.Equal(Path.Combine(img, "page.png_0.jpg"), setting.saveImage(page, ref r, 0));
-                Assert.False(File.Exists(Path.Combine(img, "page.png_0.jpg")));
+                Assert.Equal(jpg, setting.saveImage(page, ref r, 0));
+                Assert.False(File.Exists(jpg));
 
                 setting.changeUIState(false);
-                Assert.Equal(Path.Combine(img, "page.png_0.jpg"), setting.saveImage(page, ref r, 0));
-                using (Bitmap crop = new Bitmap(Path.Combine(img, "page.png_0.jpg")))
+                Assert.Equal(jpg, setting.saveImage(page, ref r, 0));
+                using (Bitmap crop = new Bitmap(jpg))
                 {
                     Assert.Equal(new Size(300, 300), crop.Size);
                     Assert.True(crop.GetPixel(150, 150).GetBrightness() < 0.2);
