@@ -722,19 +722,19 @@ namespace OCR_APP
 					{
 						if (lines[i].fullRect.IntersectsWith(lines[j].fullRect))
 						{
-							int belIni = 0, belHalf = 0;
+							int inflateW = 0, inflateH = 0;
 							if (lines[i].isVertical)
 							{
-								belHalf = lines[i].chHMax / 4;
+								inflateH = lines[i].chHMax / 4;
 							}
 							else
 							{
-								belIni = lines[i].chWMax / 4;
+								inflateW = lines[i].chWMax / 4;
 							}
 							// A line lying within the other grown by a quarter of a character
 							// along its run is taken as a duplicate or reading aid and removed
 							// outright.
-							if (System.Drawing.Rectangle.Inflate(lines[i].fullRect, belIni, belHalf).Contains(lines[j].fullRect))
+							if (System.Drawing.Rectangle.Inflate(lines[i].fullRect, inflateW, inflateH).Contains(lines[j].fullRect))
 							{
 								MyDebugOut("chkOverlapText_Del: RemoveLine=" + j.ToString());
 								lines.RemoveAt(j);
@@ -745,15 +745,15 @@ namespace OCR_APP
 							}
 							if (lines[j].isVertical)
 							{
-								belIni = 0;
-								belHalf = lines[j].chHMax / 4;
+								inflateW = 0;
+								inflateH = lines[j].chHMax / 4;
 							}
 							else
 							{
-								belIni = lines[j].chWMax / 4;
-								belHalf = 0;
+								inflateW = lines[j].chWMax / 4;
+								inflateH = 0;
 							}
-							if ( System.Drawing.Rectangle.Inflate(lines[j].fullRect, belIni, belHalf).Contains( lines[i].fullRect) )
+							if ( System.Drawing.Rectangle.Inflate(lines[j].fullRect, inflateW, inflateH).Contains( lines[i].fullRect) )
 							{
 								MyDebugOut("chkOverlapText_Del: RemoveLine=" + i.ToString());
 								lines.RemoveAt(i);
@@ -1686,7 +1686,7 @@ namespace OCR_APP
 		/*************************************************/
 		private void chkBlockOrder()
 		{
-			System.Collections.Generic.List<TextBlock>anocList = new System.Collections.Generic.List<TextBlock>();
+			System.Collections.Generic.List<TextBlock>blockList = new System.Collections.Generic.List<TextBlock>();
 			for(int i=0;i< lines.Count;i++)
 			{
 				int start = i, end=i;
@@ -1716,8 +1716,8 @@ namespace OCR_APP
 							addLine.maxY = lines[j].fullRect.Y + lines[j].fullRect.Height;
 						}
 					}
-					MyDebugOut("chkBlockOrder: Org[" + anocList.Count + "] = Line:" + addLine.startline + "-" + addLine.endline + " :Text" );
-					anocList.Add(addLine);
+					MyDebugOut("chkBlockOrder: Org[" + blockList.Count + "] = Line:" + addLine.startline + "-" + addLine.endline + " :Text" );
+					blockList.Add(addLine);
 					i = end;
 				}
 				else if (lines[i].isPicture)
@@ -1729,43 +1729,43 @@ namespace OCR_APP
 					addLine.maxX = lines[i].fullRect.X + lines[i].fullRect.Width;
 					addLine.minY = lines[i].fullRect.Y;
 					addLine.maxY = lines[i].fullRect.Y + lines[i].fullRect.Height;
-					MyDebugOut("chkBlockOrder: Org[" + anocList.Count + "] = Img :" + addLine.startline + " :Pict");
-					anocList.Add(addLine);
+					MyDebugOut("chkBlockOrder: Org[" + blockList.Count + "] = Img :" + addLine.startline + " :Pict");
+					blockList.Add(addLine);
 				}
 			}
-			MyDebugOut("chkBlockOrder: BlockNum=" + anocList.Count);
+			MyDebugOut("chkBlockOrder: BlockNum=" + blockList.Count);
 			System.Collections.Generic.List<Line> newList = new System.Collections.Generic.List<Line>();
 			// Exactly one block is taken per pass, so the number of passes equals the number of
 			// blocks.
-			for (int cycle = 0; cycle < anocList.Count; cycle++)
+			for (int cycle = 0; cycle < blockList.Count; cycle++)
 			{
 				int selBlock;
 				if (isVertical)
 				{
 					int maxPos =0;
 					int maxind = -1;
-					for (int i = 0; i < anocList.Count; i++)
+					for (int i = 0; i < blockList.Count; i++)
 					{
-						if (anocList[i].isChecked == false)
+						if (blockList[i].isChecked == false)
 						{
-							if (maxPos < anocList[i].maxX)
+							if (maxPos < blockList[i].maxX)
 							{
-								maxPos = anocList[i].maxX;
+								maxPos = blockList[i].maxX;
 								maxind = i;
 							}
 						}
 					}
 					selBlock = maxind;
-					for (int i = 0; i < anocList.Count; i++)
+					for (int i = 0; i < blockList.Count; i++)
 					{
-						if (anocList[i].isChecked == false)
+						if (blockList[i].isChecked == false)
 						{
 							if (i != maxind)
 							{
 								// On a vertical page the rightmost unused block is chosen, unless
 								// another unused block overlaps it horizontally and starts higher;
 								// the last such block found is taken instead.
-								if (anocList[maxind].minX < anocList[i].maxX && anocList[maxind].minY > anocList[i].minY)
+								if (blockList[maxind].minX < blockList[i].maxX && blockList[maxind].minY > blockList[i].minY)
 								{
 									selBlock = i;
 								}
@@ -1778,25 +1778,25 @@ namespace OCR_APP
 				{
 					int minPos = 65535;
 					int minind = -1;
-					for (int i = 0; i < anocList.Count; i++)
+					for (int i = 0; i < blockList.Count; i++)
 					{
-						if (anocList[i].isChecked == false)
+						if (blockList[i].isChecked == false)
 						{
-							if (minPos > anocList[i].minY)
+							if (minPos > blockList[i].minY)
 							{
-								minPos = anocList[i].minY;
+								minPos = blockList[i].minY;
 								minind = i;
 							}
 						}
 					}
 					selBlock = minind;
-					for (int i = 0; i < anocList.Count; i++)
+					for (int i = 0; i < blockList.Count; i++)
 					{
-						if (anocList[i].isChecked == false)
+						if (blockList[i].isChecked == false)
 						{
 							if (i != minind)
 							{
-								if (anocList[minind].maxY > anocList[i].minY && anocList[minind].minX > anocList[i].minX  )
+								if (blockList[minind].maxY > blockList[i].minY && blockList[minind].minX > blockList[i].minX  )
 								{
 									selBlock = i;
 								}
@@ -1804,12 +1804,12 @@ namespace OCR_APP
 						}
 					}
 				}
-				MyDebugOut("chkBlockOrder: Order[" + cycle +"] = Line:" + anocList[selBlock].startline + "-" + anocList[selBlock].endline + " / Pos X=" + anocList[selBlock].minX + "," + anocList[selBlock].maxX + " Y=" + anocList[selBlock].minY + "," + anocList[selBlock].maxY);
-				for (int i = anocList[selBlock].startline; i <= anocList[selBlock].endline; i++)
+				MyDebugOut("chkBlockOrder: Order[" + cycle +"] = Line:" + blockList[selBlock].startline + "-" + blockList[selBlock].endline + " / Pos X=" + blockList[selBlock].minX + "," + blockList[selBlock].maxX + " Y=" + blockList[selBlock].minY + "," + blockList[selBlock].maxY);
+				for (int i = blockList[selBlock].startline; i <= blockList[selBlock].endline; i++)
 				{
 					newList.Add(lines[i]);
 				}
-				anocList[selBlock].isChecked = true;
+				blockList[selBlock].isChecked = true;
 			}
 			lines = newList;
 		}
@@ -1854,7 +1854,7 @@ namespace OCR_APP
 				}
 				MyDebugOut("chkTopDown: Block Start=" + start + " / End=" + end + " / MaxCh=" + MaxCh);
 				// 先頭から比較していく
-				for (int chineNo = 0; chineNo < 4; chineNo++)
+				for (int charNo = 0; charNo < 4; charNo++)
 				{
 					int topPos = 65535;
 					int calPos;
@@ -1863,18 +1863,18 @@ namespace OCR_APP
 					{
 						if (lines[j].isValidText)
 						{
-							if (lines[j].rect.Count <= chineNo)
+							if (lines[j].rect.Count <= charNo)
 							{
 								continue;
 							}
-							if (lines[j].text.Length <= chineNo)
+							if (lines[j].text.Length <= charNo)
 							{
 								continue;
 							}
 							// A full-width space at or before this position excludes the line from
 							// all later positions, so ideographic padding is not read as
 							// indentation.
-							for (int l = 0; l <= chineNo; l++)
+							for (int l = 0; l <= charNo; l++)
 							{
 								if (lines[j].text.Substring(l, 1) == "　")
 								{
@@ -1892,21 +1892,21 @@ namespace OCR_APP
 								// block's largest character, they are small or half-width glyphs
 								// whose positions would distort the comparison, so the line is
 								// excluded.
-								if (chineNo != 0 && System.Drawing.Rectangle.Union(lines[j].rect[chineNo], lines[j].rect[chineNo - 1]).Height < MaxCh )
+								if (charNo != 0 && System.Drawing.Rectangle.Union(lines[j].rect[charNo], lines[j].rect[charNo - 1]).Height < MaxCh )
 								{
 									flg[j] = 1;
 									continue;
 								}
-								calPos = lines[j].rect[chineNo].Y +  lines[j].rotOfst;
+								calPos = lines[j].rect[charNo].Y +  lines[j].rotOfst;
 							}
 							else
 							{
-								if (chineNo != 0 && System.Drawing.Rectangle.Union(lines[j].rect[chineNo], lines[j].rect[chineNo - 1]).Width < MaxCh )
+								if (charNo != 0 && System.Drawing.Rectangle.Union(lines[j].rect[charNo], lines[j].rect[charNo - 1]).Width < MaxCh )
 								{
 									flg[j] = 1;
 									continue;
 								}
-								calPos = lines[j].rect[chineNo].X +  lines[j].rotOfst;
+								calPos = lines[j].rect[charNo].X +  lines[j].rotOfst;
 							}
 							if (topPos > calPos)
 							{
@@ -1917,8 +1917,8 @@ namespace OCR_APP
 					}
 					if (topLine != -1)
 					{
-						MyDebugOut("chkTopDown: BaseChk Ch=" + chineNo + "/topLine=" + topLine + "(" + topPos + ") :" + lines[topLine].text);
-						if (chineNo == 0)
+						MyDebugOut("chkTopDown: BaseChk Ch=" + charNo + "/topLine=" + topLine + "(" + topPos + ") :" + lines[topLine].text);
+						if (charNo == 0)
 						{
 							for (int j = start; j <= end; j++)
 							{
@@ -1952,22 +1952,22 @@ namespace OCR_APP
 							{
 								if (lines[j].isValidText)
 								{
-									if (lines[j].rect.Count <= chineNo)
+									if (lines[j].rect.Count <= charNo)
 									{
 										continue;
 									}
-									if (lines[j].text.Length <= chineNo)
+									if (lines[j].text.Length <= charNo)
 									{
 										continue;
 									}
 									if (isVertical)
 									{
-										int centerPos = (lines[j].rect[chineNo - 1].Y + lines[j].rect[chineNo - 1].Height);
+										int centerPos = (lines[j].rect[charNo - 1].Y + lines[j].rect[charNo - 1].Height);
 										// Compares the midpoint between the previous character's
 										// end and this character's start, not the start alone, so
 										// a wide gap between characters also counts toward
 										// indentation.
-										calPos = (lines[j].rect[chineNo].Y + centerPos) / 2;
+										calPos = (lines[j].rect[charNo].Y + centerPos) / 2;
 										if (calPos +  lines[j].rotOfst - topPos > MaxCh * 3 / 4)
 										{
 											rank[j]++;
@@ -1975,8 +1975,8 @@ namespace OCR_APP
 									}
 									else
 									{
-										int centerPos = (lines[j].rect[chineNo - 1].X + lines[j].rect[chineNo - 1].Width);
-										calPos = (lines[j].rect[chineNo].X + centerPos) / 2;
+										int centerPos = (lines[j].rect[charNo - 1].X + lines[j].rect[charNo - 1].Width);
+										calPos = (lines[j].rect[charNo].X + centerPos) / 2;
 										if (calPos +  lines[j].rotOfst - topPos > MaxCh * 3 / 4)
 										{
 											rank[j]++;
