@@ -870,14 +870,14 @@ namespace OCR_APP
 							// The step used to count the gap is the larger character length, but
 							// at least half the larger width, so very flat character boxes do not
 							// produce a huge number of spaces.
-							int chpos = System.Math.Max(lines[up].chHMax, lines[dw].chHMax);
-							if (chpos < System.Math.Max(lines[up].chWMax, lines[dw].chWMax) /2)
+							int chSize = System.Math.Max(lines[up].chHMax, lines[dw].chHMax);
+							if (chSize < System.Math.Max(lines[up].chWMax, lines[dw].chWMax) /2)
 							{
-								chpos = System.Math.Max(lines[up].chWMax, lines[dw].chWMax) / 2;
+								chSize = System.Math.Max(lines[up].chWMax, lines[dw].chWMax) / 2;
 							}
 							// Each whole step of gap between the two parts becomes one full-width
-							// space; e.g. a 95-pixel gap with chpos 30 gives 3 spaces.
-							int spaceCnt = (lines[dw].fullRect.Y - lines[up].fullRect.Bottom) / chpos;
+							// space; e.g. a 95-pixel gap with chSize 30 gives 3 spaces.
+							int spaceCnt = (lines[dw].fullRect.Y - lines[up].fullRect.Bottom) / chSize;
 							int upX, dwX, CalX = 0;
 							int upY, dwY, CalY = 0;
 							upX = lines[up].fullRect.X;
@@ -916,12 +916,12 @@ namespace OCR_APP
 						}
 						if (up != -1 && dw != -1)
 						{
-							int chpos = System.Math.Max(lines[up].chWMax, lines[dw].chWMax);
-							if (chpos < System.Math.Max(lines[up].chHMax, lines[dw].chHMax) / 2)
+							int chSize = System.Math.Max(lines[up].chWMax, lines[dw].chWMax);
+							if (chSize < System.Math.Max(lines[up].chHMax, lines[dw].chHMax) / 2)
 							{
-								chpos = System.Math.Max(lines[up].chHMax, lines[dw].chHMax) / 2;
+								chSize = System.Math.Max(lines[up].chHMax, lines[dw].chHMax) / 2;
 							}
-							int spaceCnt = (lines[dw].fullRect.X - lines[up].fullRect.Right) / chpos;
+							int spaceCnt = (lines[dw].fullRect.X - lines[up].fullRect.Right) / chSize;
 							int upX, dwX, CalX = 0;
 							int upY, dwY, CalY = 0;
 							upX = lines[up].fullRect.Right;
@@ -1962,12 +1962,12 @@ namespace OCR_APP
 									}
 									if (isVertical)
 									{
-										int centerPos = (lines[j].rect[charNo - 1].Y + lines[j].rect[charNo - 1].Height);
+										int prevEndPos = (lines[j].rect[charNo - 1].Y + lines[j].rect[charNo - 1].Height);
 										// Compares the midpoint between the previous character's
 										// end and this character's start, not the start alone, so
 										// a wide gap between characters also counts toward
 										// indentation.
-										calPos = (lines[j].rect[charNo].Y + centerPos) / 2;
+										calPos = (lines[j].rect[charNo].Y + prevEndPos) / 2;
 										if (calPos +  lines[j].rotOfst - topPos > MaxCh * 3 / 4)
 										{
 											rank[j]++;
@@ -1975,8 +1975,8 @@ namespace OCR_APP
 									}
 									else
 									{
-										int centerPos = (lines[j].rect[charNo - 1].X + lines[j].rect[charNo - 1].Width);
-										calPos = (lines[j].rect[charNo].X + centerPos) / 2;
+										int prevEndPos = (lines[j].rect[charNo - 1].X + lines[j].rect[charNo - 1].Width);
+										calPos = (lines[j].rect[charNo].X + prevEndPos) / 2;
 										if (calPos +  lines[j].rotOfst - topPos > MaxCh * 3 / 4)
 										{
 											rank[j]++;
@@ -2055,29 +2055,29 @@ namespace OCR_APP
 				int reTop, reEnd;
 				reTop = reEnd = i;
 				getLineBlock(ref reTop, out reEnd , true);
-				int topLimitPos;
+				int lineSpace;
 				int chkCh;
 				if (j == lines.Count)
 				{
 					// 行間取得(最終行)
 					if (lines[i].isVertical)
 					{
-						topLimitPos = pictSizeX - dataXmax;
-						if (topLimitPos > pictSizeX * config.blankEndTh / 100)
+						lineSpace = pictSizeX - dataXmax;
+						if (lineSpace > pictSizeX * config.blankEndTh / 100)
 						{
-							topLimitPos = pictSizeX * config.blankEndTh / 100;
+							lineSpace = pictSizeX * config.blankEndTh / 100;
 						}
-						topLimitPos = lines[i].fullRect.X - topLimitPos;
+						lineSpace = lines[i].fullRect.X - lineSpace;
 						chkCh = lines[i].chWMax;
 					}
 					else
 					{
-						topLimitPos = dataYmin;
-						if (topLimitPos > pictSizeY * config.blankEndTh / 100)
+						lineSpace = dataYmin;
+						if (lineSpace > pictSizeY * config.blankEndTh / 100)
 						{
-							topLimitPos = pictSizeY * config.blankEndTh / 100;
+							lineSpace = pictSizeY * config.blankEndTh / 100;
 						}
-						topLimitPos = pictSizeY - ( ( lines[i].fullRect.Y + lines[i].fullRect.Height) + topLimitPos ) ;
+						lineSpace = pictSizeY - ( ( lines[i].fullRect.Y + lines[i].fullRect.Height) + lineSpace ) ;
 						chkCh = lines[i].chHMax;
 					}
 				}
@@ -2088,23 +2088,23 @@ namespace OCR_APP
 					{
 						// Measured between first characters: the gap from the next line's right
 						// edge to this line's left edge in vertical text.
-						topLimitPos = lines[i].rect[0].X - lines[j].rect[0].X - lines[j].rect[0].Width;
+						lineSpace = lines[i].rect[0].X - lines[j].rect[0].X - lines[j].rect[0].Width;
 						chkCh = System.Math.Min(lines[i].chWMax, lines[j].chWMax);
 					}
 					else
 					{
-						topLimitPos = lines[j].rect[0].Y - lines[i].rect[0].Y - lines[i].rect[0].Height;
+						lineSpace = lines[j].rect[0].Y - lines[i].rect[0].Y - lines[i].rect[0].Height;
 						chkCh = System.Math.Min(lines[i].chHMax ,lines[j].chHMax);
 					}
 				}
-				if (topLimitPos > chkCh * config.blankLineTh / 100)
+				if (lineSpace > chkCh * config.blankLineTh / 100)
 				{
 					lines[i].isNextLineBlank = true;
-					MyDebugOut("chkBlankLine: NEED   L=" + i + "/Space=" + topLimitPos + "/ChSize=" + chkCh + "/Blk=" + reTop + "-" + reEnd);
+					MyDebugOut("chkBlankLine: NEED   L=" + i + "/Space=" + lineSpace + "/ChSize=" + chkCh + "/Blk=" + reTop + "-" + reEnd);
 				}
 				else
 				{
-					MyDebugOut("chkBlankLine: NoNeed L=" + i + "/Space=" + topLimitPos + "/ChSize=" + chkCh + "/Blk=" + reTop + "-" + reEnd);
+					MyDebugOut("chkBlankLine: NoNeed L=" + i + "/Space=" + lineSpace + "/ChSize=" + chkCh + "/Blk=" + reTop + "-" + reEnd);
 				}
 			}
 		}
@@ -2120,7 +2120,7 @@ namespace OCR_APP
 				{
 					continue;
 				}
-				int j, xEnd, xEndMax = 0;
+				int j, lineEnd, lineEndMax = 0;
 				int topLine = 0;
 				int endLine = 0;
 				bool isVert = lines[i].isVertical;
@@ -2135,21 +2135,21 @@ namespace OCR_APP
 					{
 						if (isVert)
 						{
-							xEnd = lines[j].fullRect.Bottom + lines[j].rotOfst;
+							lineEnd = lines[j].fullRect.Bottom + lines[j].rotOfst;
 						}
 						else
 						{
-							xEnd = lines[j].fullRect.Right + lines[j].rotOfst;
+							lineEnd = lines[j].fullRect.Right + lines[j].rotOfst;
 						}
-						if (xEndMax < xEnd)
+						if (lineEndMax < lineEnd)
 						{
-							xEndMax = xEnd;
+							lineEndMax = lineEnd;
 						}
 					}
 				}
 				if (isVert)
 				{
-					if (xEndMax < pictSizeY * config.connectLineTh2/100)
+					if (lineEndMax < pictSizeY * config.connectLineTh2/100)
 					{
 						i = endLine;
 						continue;
@@ -2157,7 +2157,7 @@ namespace OCR_APP
 				}
 				else
 				{
-					if (xEndMax < pictSizeX * config.connectLineTh2 / 100)
+					if (lineEndMax < pictSizeX * config.connectLineTh2 / 100)
 					{
 						i = endLine;
 						continue;
@@ -2208,27 +2208,27 @@ namespace OCR_APP
 							continue;	// 向きの異なる最終行は折り返し対象外
 						}
 					}
-					int chpos;
+					int chSize;
 					if (isVert)
 					{
-						xEnd = lines[nowLine].fullRect.Y + lines[nowLine].fullRect.Height + lines[nowLine].rotOfst;
-						chpos = lines[nowLine].chHMax;
+						lineEnd = lines[nowLine].fullRect.Y + lines[nowLine].fullRect.Height + lines[nowLine].rotOfst;
+						chSize = lines[nowLine].chHMax;
 					}
 					else
 					{
-						xEnd = lines[nowLine].fullRect.X + lines[nowLine].fullRect.Width + lines[nowLine].rotOfst;
-						chpos = lines[nowLine].chWMax;
+						lineEnd = lines[nowLine].fullRect.X + lines[nowLine].fullRect.Width + lines[nowLine].rotOfst;
+						chSize = lines[nowLine].chWMax;
 					}
-					// With xEndMax 1800, chHMax 40 and connectLineTh 1, a line ending at 1770 is
+					// With lineEndMax 1800, chHMax 40 and connectLineTh 1, a line ending at 1770 is
 					// joined and one ending at 1750 is not.
-					if (xEndMax - xEnd < chpos * config.connectLineTh)
+					if (lineEndMax - lineEnd < chSize * config.connectLineTh)
 					{
 						lines[nowLine].isConnectNextLine = true;
-						MyDebugOut("chkConnectLine: Detect L=" + nowLine + "/End=" + xEnd + "/Max=" + xEndMax + "/Ch=" + chpos);
+						MyDebugOut("chkConnectLine: Detect L=" + nowLine + "/End=" + lineEnd + "/Max=" + lineEndMax + "/Ch=" + chSize);
 					}
 					else
 					{
-						MyDebugOut("chkConnectLine: NoNEED L=" + nowLine + "/End=" + xEnd + "/Max=" + xEndMax + "/Ch=" + chpos);
+						MyDebugOut("chkConnectLine: NoNEED L=" + nowLine + "/End=" + lineEnd + "/Max=" + lineEndMax + "/Ch=" + chSize);
 					};
 				}
 				i = endLine;
