@@ -108,8 +108,8 @@ namespace OCR_APP
 				{
 					i = 0;
 				}
-				double Xdiff = System.Math.Abs((double)(rectList[i].X - rectList[i + 1].X) / (double)rectList[i].Width);
-				double Ydiff = System.Math.Abs((double)(rectList[i].Y - rectList[i + 1].Y) / (double)rectList[i].Height);
+				double Xdiff = System.Math.Abs((double)(rectList[i].X - rectList[i + 1].X) / rectList[i].Width);
+				double Ydiff = System.Math.Abs((double)(rectList[i].Y - rectList[i + 1].Y) / rectList[i].Height);
 				if (Xdiff< Ydiff)
 				{
 					addLine.isVertical = true;
@@ -1276,8 +1276,6 @@ namespace OCR_APP
 		/*************************************************/
 		private void makePicture()
 		{
-			int noizeX = pictSizeX * config.pictNoizeTh / 1000;
-			int noizeY = pictSizeY * config.pictNoizeTh / 1000;
 			int imageNum = 0;
 			int chWMax = 0;
 			int chHMax = 0;
@@ -2344,7 +2342,7 @@ namespace OCR_APP
 						if (line.fullRect.Y > dataYmin)
 						{
 
-							retMergin = (line.fullRect.Y - dataYmin) * 100 / (dataYmax - dataYmin); ;
+							retMergin = (line.fullRect.Y - dataYmin) * 100 / (dataYmax - dataYmin);
 						}
 					}
 					else
@@ -2353,7 +2351,7 @@ namespace OCR_APP
 						if (line.fullRect.X > dataXmin)
 						{
 
-							retMergin = (line.fullRect.X - dataXmin) * 100 / (dataXmax - dataXmin); ;
+							retMergin = (line.fullRect.X - dataXmin) * 100 / (dataXmax - dataXmin);
 						}
 					}
 				}
